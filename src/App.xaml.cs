@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TorbeDor;
+
+public partial class App : Application
+{
+}
