@@ -527,18 +527,18 @@ public partial class MainWindow : Window
         var left = new StackPanel();
         left.Children.Add(new TextBlock { Text = user.DisplayName, FontWeight = FontWeights.SemiBold });
         left.Children.Add(new TextBlock { Text = $"@{user.Username}", Foreground = Brush("#9FB4CC") });
-        dock.Children.Add(left);
 
         if (action is not null)
         {
             var add = new Button { Content = "Add", Width = 70 };
-            // The dock must be set before the button is added. The label panel was added first, so
-            // it fills the space left of the button.
+            // The dock must be set before the button is added. The label panel is added after it,
+            // as the last child, so it fills the space left of the button.
             DockPanel.SetDock(add, System.Windows.Controls.Dock.Right);
             add.Click += async (_, _) => await action();
             dock.Children.Add(add);
         }
 
+        dock.Children.Add(left);
         block.Child = dock;
         return block;
     }
