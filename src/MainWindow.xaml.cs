@@ -509,10 +509,10 @@ public partial class MainWindow : Window
         var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         var accept = new Button { Content = "Accept", Width = 92, Margin = new Thickness(0, 0, 8, 0) };
         var reject = new Button { Content = "Reject", Width = 92, Style = (Style)FindResource("GhostButton") };
-        // These handlers have no try/catch, so a failed response is not caught here. The lists are
-        // re-rendered only after the server call succeeds.
-        accept.Click += async (_, _) => { await _api!.RespondFriendAsync(request.Id, "accepted"); await RenderFriendDataAsync(); };
-        reject.Click += async (_, _) => { await _api!.RespondFriendAsync(request.Id, "rejected"); await RenderFriendDataAsync(); };
+        // A failed response goes to the status line. The lists are re-rendered only after the
+        // server call succeeds.
+        accept.Click += async (_, _) => { try { await _api!.RespondFriendAsync(request.Id, "accepted"); await RenderFriendDataAsync(); } catch (Exception ex) { SetStatus(ex.Message); } };
+        reject.Click += async (_, _) => { try { await _api!.RespondFriendAsync(request.Id, "rejected"); await RenderFriendDataAsync(); } catch (Exception ex) { SetStatus(ex.Message); } };
         buttons.Children.Add(accept);
         buttons.Children.Add(reject);
         stack.Children.Add(buttons);
@@ -534,7 +534,7 @@ public partial class MainWindow : Window
             // The dock must be set before the button is added. The label panel is added after it,
             // as the last child, so it fills the space left of the button.
             DockPanel.SetDock(add, System.Windows.Controls.Dock.Right);
-            add.Click += async (_, _) => await action();
+            add.Click += async (_, _) => { try { await action(); } catch (Exception ex) { SetStatus(ex.Message); } };
             dock.Children.Add(add);
         }
 
