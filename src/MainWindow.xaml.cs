@@ -280,7 +280,7 @@ public partial class MainWindow : Window
             Child = new Image
             {
                 Source = TryImage(game.CoverUrl),
-                Stretch = System.Windows.Media.Stretch.UniformToFill
+                Stretch = Stretch.UniformToFill
             }
         };
         stack.Children.Add(image);
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         chips.Children.Add(Chip(game.HasBuild ? "Build ready" : "Coming soon"));
         content.Children.Add(chips);
 
-        var button = new Button { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
+        var button = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
         // A card in the library, or a game the user owns, offers only Download, and that button
         // stays disabled until a build exists. Otherwise a free game is added directly and a paid
         // one goes to checkout.
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
         var block = PanelBlock();
         var stack = new StackPanel();
         stack.Children.Add(new TextBlock { Text = request.From is null ? "Unknown user" : $"{request.From.DisplayName} (@{request.From.Username})", FontWeight = FontWeights.SemiBold });
-        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         var accept = new Button { Content = "Accept", Width = 92, Margin = new Thickness(0, 0, 8, 0) };
         var reject = new Button { Content = "Reject", Width = 92, Style = (Style)FindResource("GhostButton") };
         // A failed response goes to the status line. The lists are re-rendered only after the
@@ -529,7 +529,7 @@ public partial class MainWindow : Window
             var add = new Button { Content = "Add", Width = 70 };
             // The dock must be set before the button is added. The label panel is added after it,
             // as the last child, so it fills the space left of the button.
-            DockPanel.SetDock(add, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(add, Dock.Right);
             add.Click += async (_, _) => { try { await action(); } catch (Exception ex) { SetStatus(ex.Message); } };
             dock.Children.Add(add);
         }
